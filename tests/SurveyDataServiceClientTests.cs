@@ -74,6 +74,7 @@ public class SurveyDataServiceClientTests : IClassFixture<SurveyServiceHost>, IS
         Assert.True(answered.WaitOne(TimeSpan.FromSeconds(30)));
         Assert.Equal("Tablet S1 <answers />", answers);
         Assert.Contains(client.GetSurveyDataList(), d => d.DeviceName == "Tablet" && d.AnswersXml == "<answers />");
+        Assert.True(listener.Unsubscribe());
         listener.Dispose();
     }
 

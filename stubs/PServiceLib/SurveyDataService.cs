@@ -144,14 +144,20 @@ namespace PServiceLib
         }
 
         /// <summary>
-        /// Drops every subscription whose callbacks go where the caller's go.
+        /// Drops every subscription whose callbacks go to the caller's machine: each client call
+        /// comes on a channel of its own, so the machine is what the caller's channels share.
         /// </summary>
         public bool Unsubscribe()
         {
-            EndpointAddress caller = ((IContextChannel)OperationContext.Current.GetCallbackChannel<ISurveyCallback>()).RemoteAddress;
-            List<string> keys = listeners.Where(l => ((IContextChannel)l.Value).RemoteAddress == caller).Select(l => l.Key).ToList();
+            string caller = CallbackHost(OperationContext.Current.GetCallbackChannel<ISurveyCallback>());
+            List<string> keys = listeners.Where(l => CallbackHost(l.Value) == caller).Select(l => l.Key).ToList();
             keys.ForEach(k => listeners.Remove(k));
             return keys.Count > 0;
+        }
+
+        private static string CallbackHost(ISurveyCallback callback)
+        {
+            return ((IContextChannel)callback).RemoteAddress.Uri.Host;
         }
 
         public bool SimulateResponse(string key)
