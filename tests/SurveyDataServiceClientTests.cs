@@ -3,6 +3,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
+using System.Threading.Tasks;
 using PServiceLib;
 using WCFLib;
 using Xunit;
@@ -38,9 +39,12 @@ public class SurveyDataServiceClientTests : IClassFixture<SurveyServiceHost>, IS
         client = NewClient();
     }
 
-    private SurveyDataServiceClient NewClient()
+    private SurveyDataServiceClient NewClient(string address = SurveyServiceHost.Address)
     {
-        return new SurveyDataServiceClient(new InstanceContext(this), new CustomBinding(new NetTcpBinding(SecurityMode.None)), new EndpointAddress(SurveyServiceHost.Address));
+        // Mono's net.tcp service never acknowledges a channel's close, so each close waits out
+        // CloseTimeout; the session ends all the same.
+        var binding = new CustomBinding(new NetTcpBinding(SecurityMode.None)) { CloseTimeout = TimeSpan.FromSeconds(0.5) };
+        return new SurveyDataServiceClient(new InstanceContext(this), binding, new EndpointAddress(address));
     }
 
     public bool OnAnswerAdded(string devName, string answerXml, string surveyID)
@@ -100,16 +104,36 @@ public class SurveyDataServiceClientTests : IClassFixture<SurveyServiceHost>, IS
     }
 
     [Fact]
+    public void EachCallEndsItsSessionSoAClientOutlastsTheServicesSessionLimit()
+    {
+        // Mono's service serves at most 10 sessions at a time; a call past them waits for good.
+        var calls = Task.Run(() =>
+        {
+            for (int i = 0; i < 12; i++)
+            {
+                Assert.Contains("Many", client.RegisterDevice("Many").Split(';'));
+            }
+        });
+        Assert.True(calls.Wait(TimeSpan.FromSeconds(60)));
+    }
+
+    [Fact]
+    public void ASubmissionThatCannotReachTheServiceThrowsTheConnectionError()
+    {
+        using (var offline = NewClient("net.tcp://127.0.0.1:8742/SurveyDataService"))
+        {
+            Type connectionError = Assert.ThrowsAny<Exception>(() => offline.GetDevices()).GetType();
+            Assert.IsType(connectionError, Assert.ThrowsAny<Exception>(() => offline.SubmitSurveyAnswers("Tablet", "<answers />", "k1")));
+        }
+    }
+
+    [Fact]
     public void NoTriesLeftThrowsWithoutCallingTheService()
     {
-        // Mono's net.tcp service waits on a channel that was opened and never sent on, until its
-        // factory closes, so this client is disposed before the service is asked again.
-        using (var idle = NewClient())
-        {
-            idle.TriesLeft = 0;
-            Assert.Equal("Could not connect to web service!", Assert.ThrowsAny<Exception>(() => idle.RegisterDevice("Ghost")).Message);
-        }
+        client.TriesLeft = 0;
+        Assert.Equal("Could not connect to web service!", Assert.ThrowsAny<Exception>(() => client.RegisterDevice("Ghost")).Message);
 
+        client.TriesLeft = 3;
         Assert.DoesNotContain("Ghost", client.GetDevices().Split(';'));
     }
 }

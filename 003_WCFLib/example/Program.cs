@@ -37,7 +37,9 @@ namespace WCFLibExample
             host.AddServiceEndpoint(typeof(ISurveyDataService), new NetTcpBinding(SecurityMode.None), address);
             host.Open();
 
-            CustomBinding binding = new CustomBinding(new NetTcpBinding(SecurityMode.None));
+            // Mono's net.tcp service never acknowledges a channel's close, so each close waits out
+            // CloseTimeout; the session ends all the same.
+            CustomBinding binding = new CustomBinding(new NetTcpBinding(SecurityMode.None)) { CloseTimeout = TimeSpan.FromSeconds(0.5) };
             EndpointAddress endpoint = new EndpointAddress(address);
             PrintingListener listener = new PrintingListener();
             using (SurveyDataServiceClient listenerClient = new SurveyDataServiceClient(new InstanceContext(listener), binding, endpoint))

@@ -8,8 +8,9 @@ namespace WCFLib
 {
 
     /// <summary>
-    /// Wraps one duplex channel factory and gives each service operation a retry loop. Every call
+    /// Wraps one duplex channel factory and gives each service operation a retry loop. Every attempt
     /// opens a fresh channel into _client, so after any call _client is the channel from that call.
+    /// Each is closed once its attempt is over, except Subscribe's, which stays open for callbacks.
     /// </summary>
     public class SurveyDataServiceClient : IDisposable
     {
@@ -22,9 +23,8 @@ namespace WCFLib
         internal ISurveyDataService _client;
 
         /// <summary>
-        /// Holds the most recent failure. It is never cleared, so a failed call rethrows the last
-        /// exception seen, which may be left over from an earlier call if this call failed before
-        /// recording its own.
+        /// Holds the most recent failure: an exception, or a false answer from the service. It is
+        /// never cleared, so a call that makes no attempt rethrows the last one seen.
         /// </summary>
         Exception _serviceException = new Exception("Could not connect to web service!");
         /// <summary>
@@ -57,8 +57,7 @@ namespace WCFLib
         }
         /// <summary>
         /// Builds the factory from a named configuration section. _customBinding and _endpoint stay
-        /// null on this path, yet factory_Faulted rebuilds from those fields rather than from
-        /// _configName.
+        /// null on this path, so factory_Faulted rebuilds from _configName.
         /// </summary>
         public SurveyDataServiceClient(InstanceContext context, string configName)
         {
@@ -76,8 +75,27 @@ namespace WCFLib
         {
             _factory.Abort();
             LogException(new Exception("Factory is in faulted state - new factory object has been recreated"));
-            _factory = new DuplexChannelFactory<ISurveyDataService>(_context, _customBinding, _endpoint);
+            _factory = _customBinding == null
+                ? new DuplexChannelFactory<ISurveyDataService>(_context, _configName)
+                : new DuplexChannelFactory<ISurveyDataService>(_context, _customBinding, _endpoint);
             _factory.Faulted += new EventHandler(factory_Faulted);
+        }
+
+        /// <summary>
+        /// Closes the channel of the attempt just made, so that its session ends. The binding's
+        /// CloseTimeout is passed on, as Mono's channels do not take it from the binding. A failed
+        /// close is not passed on: the attempt's outcome is already known.
+        /// </summary>
+        private void CloseChannel()
+        {
+            try
+            {
+                if (_client != null)
+                    ((ICommunicationObject)_client).Close(_factory.Endpoint.Binding.CloseTimeout);
+            }
+            catch (Exception)
+            {
+            }
         }
         /// <summary>
         /// Returns an empty list only if the service returned one. Any failure throws after being
@@ -90,20 +108,21 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 // Uses a local copy so one call's attempts do not change TriesLeft. With the
-                // default of 3, a call makes at most 3 attempts on the same channel.
+                // default of 3, a call makes at most 3 attempts, each on a fresh channel.
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         result = _client.GetSurveyDataList();
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -121,18 +140,19 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.GetDevices();
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -152,18 +172,19 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         _client.RemoveDeviceFromList(mac);
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -180,18 +201,19 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.RegisterDevice(deviceName);
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -213,18 +235,19 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         surveyXml = _client.GetSurveyForm(deviceName, ref key);
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -243,18 +266,19 @@ namespace WCFLib
 
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         hasForm = _client.HasSurveyForm(deviceName);
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (FaultException ex) { _serviceException = ex; }
@@ -279,21 +303,23 @@ namespace WCFLib
             try
             {
 
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.ResetServiceData(sourceDevice);
                         // Success depends on the reply rather than on the call completing. The
                         // bool-returning operations below differ on this: IsFormOverwritten, for
                         // example, accepts false.
                         success = retVal;
+                        if (!success) _serviceException = new Exception("The service answered false");
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -318,26 +344,33 @@ namespace WCFLib
             int i = triesLeft;
             try
             {
-                _client = _factory.CreateChannel();
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.SubmitSurveyAnswers(deviceName, answersXml, key);
                         success = retVal;
+                        if (!success) _serviceException = new Exception("The service answered false");
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
             if (!success)
             {
-                // Runs on the channel from this call, outside any try. If the channel was never
-                // created, or this call throws, that exception replaces the stored one and nothing
-                // is logged.
-                _client.RemoveSurveyData(deviceName);
+                // Runs on a channel of its own. If that fails too, its error is logged and the
+                // submission's own error is still the one logged and thrown.
+                try
+                {
+                    _client = _factory.CreateChannel();
+                    _client.RemoveSurveyData(deviceName);
+                }
+                catch (Exception ex) { LogException(ex); }
+                finally { CloseChannel(); }
                 LogException(_serviceException);
                 throw _serviceException;
             }
@@ -355,18 +388,19 @@ namespace WCFLib
             try
             {
 
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.SubmitSurveyForm(deviceName, surveyXml, surveyID, sourceDevice, sourceDeviceAddress, key);
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -387,18 +421,19 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.IsFormOverwritten(deviceName, key);
                         success = true;
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -416,18 +451,20 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.ResetOverwrittenFlag(deviceName);
                         success = retVal;
+                        if (!success) _serviceException = new Exception("The service answered false");
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -440,8 +477,8 @@ namespace WCFLib
         }
 
         /// <summary>
-        /// Aborts the previous channel before opening a new one, so only one channel is subscribed
-        /// for callbacks through this client at a time.
+        /// Aborts the previous channel before each attempt opens a new one, so only one channel is
+        /// subscribed for callbacks through this client at a time. That channel is left open.
         /// </summary>
         public bool Subscribe(string key)
         {
@@ -449,18 +486,19 @@ namespace WCFLib
             bool success = false;
             try
             {
-                if (_client != null)
-                    ((ICommunicationObject)_client).Abort();
-
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        if (_client != null)
+                            ((ICommunicationObject)_client).Abort();
+
+                        _client = _factory.CreateChannel();
                         retVal = _client.Subscribe(key);
                         success = retVal;
+                        if (!success) _serviceException = new Exception("The service answered false");
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
@@ -485,18 +523,20 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.Unsubscribe();
                         success = retVal;
+                        if (!success) _serviceException = new Exception("The service answered false");
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }
@@ -514,18 +554,20 @@ namespace WCFLib
             bool success = false;
             try
             {
-                _client = _factory.CreateChannel();
                 int i = triesLeft;
                 while (!success && i > 0)
                 {
                     i--;
                     try
                     {
+                        _client = _factory.CreateChannel();
                         retVal = _client.SimulateResponse(key);
                         success = retVal;
+                        if (!success) _serviceException = new Exception("The service answered false");
                     }
                     catch (FaultException ex) { _serviceException = ex; }
                     catch (Exception ex) { _serviceException = ex; }
+                    finally { CloseChannel(); }
                 }
             }
             catch (Exception ex) { _serviceException = ex; }

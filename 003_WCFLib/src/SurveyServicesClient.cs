@@ -361,7 +361,7 @@ namespace WCFLib
             base.Open(key);
             try
             {
-                // Reuses the same client when Open is called again. Subscribe aborts the earlier
+                // Reuses the client of an earlier Open that succeeded. Subscribe aborts the earlier
                 // channel and subscribes with the new key.
                 if (_client == null)
                     _client = new SurveyDataServiceClient(_context, _customBinding, _endpoint);
@@ -371,6 +371,10 @@ namespace WCFLib
             catch (Exception ex)
             {
                 WriteLog("EXCEPTION: SSListener : Open " + ex.Message);
+                // The client that failed is dropped, so that the next Open starts on a new one.
+                if (_client != null)
+                    _client.Dispose();
+                _client = null;
 
                 throw ex;
             }
