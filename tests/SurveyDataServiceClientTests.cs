@@ -104,7 +104,7 @@ public class SurveyDataServiceClientTests : IClassFixture<SurveyServiceHost>, IS
     }
 
     [Fact]
-    public void EachCallEndsItsSessionSoAClientOutlastsTheServicesSessionLimit()
+    public async Task EachCallEndsItsSessionSoAClientOutlastsTheServicesSessionLimit()
     {
         // Mono's service serves at most 10 sessions at a time; a call past them waits for good.
         var calls = Task.Run(() =>
@@ -114,7 +114,8 @@ public class SurveyDataServiceClientTests : IClassFixture<SurveyServiceHost>, IS
                 Assert.Contains("Many", client.RegisterDevice("Many").Split(';'));
             }
         });
-        Assert.True(calls.Wait(TimeSpan.FromSeconds(60)));
+        Assert.Same(calls, await Task.WhenAny(calls, Task.Delay(TimeSpan.FromSeconds(60))));
+        await calls;
     }
 
     [Fact]
