@@ -131,8 +131,7 @@ namespace CydaFen
                                     byte[] checkSum = MD5.Create().ComputeHash(stream);
                                     string resultStr = Convert.ToBase64String(checkSum);
                                     stream.Close();
-                                    var att = childNode.Attributes["checksum"];
-                                    att.Value = resultStr;
+                                    childNode.Attributes["checksum"].Value = resultStr;
                                 }
                             }
                             node.AppendChild(childNode);
@@ -246,8 +245,7 @@ namespace CydaFen
         /// </summary>
         private bool SkipFile(string fileName)
         {
-            var list = filesToSkip.Where(f => fileName.ToUpper().Contains(f.ToUpper()));
-            return list.Any();
+            return filesToSkip.Where(f => fileName.ToUpper().Contains(f.ToUpper())).Any();
         }
 
         /// <summary>
@@ -256,8 +254,7 @@ namespace CydaFen
         /// </summary>
         private bool SkipDirectory(string directoryName)
         {
-            var list = directoriesToSkip.Where(d => directoryName.ToUpper().Contains(d.ToUpper()));
-            return list.Any();
+            return directoriesToSkip.Where(d => directoryName.ToUpper().Contains(d.ToUpper())).Any();
         }
         
         public void AddExceptionFile(string fragment)
