@@ -123,8 +123,8 @@ namespace WCFLib
 
             HttpTransportBindingElement HttpTransport = new HttpTransportBindingElement();
             HttpTransport.ManualAddressing = false;
-            HttpTransport.MaxBufferPoolSize = 2147483647;
-            HttpTransport.MaxReceivedMessageSize = 2147483647;
+            HttpTransport.MaxBufferPoolSize = int.MaxValue;
+            HttpTransport.MaxReceivedMessageSize = int.MaxValue;
             HttpTransport.AllowCookies = false;
             HttpTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
             HttpTransport.BypassProxyOnLocal = false;
