@@ -65,19 +65,19 @@ namespace WCFLib
         /// Element order matters. The transport element must come last and the encoder just before
         /// it, and the reliable session sits on top of composite duplex and one-way.
         /// </summary>
-        public void InitCustomBinding(out CustomBinding _customBinding)
+        public void InitCustomBinding(out CustomBinding customBinding)
         {
             #region Customize Binding
 
-            _customBinding = new CustomBinding();
+            customBinding = new CustomBinding();
 
-            _customBinding.CloseTimeout = new System.TimeSpan(0, 0, 10);
-            _customBinding.OpenTimeout = new System.TimeSpan(0, 0, 10);
+            customBinding.CloseTimeout = new System.TimeSpan(0, 0, 10);
+            customBinding.OpenTimeout = new System.TimeSpan(0, 0, 10);
             // The 12 hour receive and inactivity timeouts keep an idle subscription alive. Shorter
             // values would drop the callback channel between answers.
-            _customBinding.ReceiveTimeout = new System.TimeSpan(12, 0, 0);
-            _customBinding.SendTimeout = new System.TimeSpan(0, 1, 0);
-            _customBinding.Name = "DuplexBindingConfig";
+            customBinding.ReceiveTimeout = new System.TimeSpan(12, 0, 0);
+            customBinding.SendTimeout = new System.TimeSpan(0, 1, 0);
+            customBinding.Name = "DuplexBindingConfig";
 
 
             ReliableSessionBindingElement Reliable = new ReliableSessionBindingElement();
@@ -89,13 +89,13 @@ namespace WCFLib
             Reliable.MaxRetryCount = 8;
             Reliable.MaxTransferWindowSize = 128;
             Reliable.Ordered = true;
-            _customBinding.Elements.Add(Reliable);
+            customBinding.Elements.Add(Reliable);
 
-            CompositeDuplexBindingElement CompoDue = new CompositeDuplexBindingElement();
+            CompositeDuplexBindingElement CompositeDuplex = new CompositeDuplexBindingElement();
             // The service sends callbacks to this address, so it must be reachable from the
             // service.
-            CompoDue.ClientBaseAddress = new System.Uri(_clientBaseAddress);
-            _customBinding.Elements.Add(CompoDue);
+            CompositeDuplex.ClientBaseAddress = new System.Uri(_clientBaseAddress);
+            customBinding.Elements.Add(CompositeDuplex);
 
             OneWayBindingElement OneWay = new OneWayBindingElement();
             OneWay.MaxAcceptedChannels = 128;
@@ -105,7 +105,7 @@ namespace WCFLib
             OneWay.ChannelPoolSettings.IdleTimeout = new System.TimeSpan(12, 10, 0);
             OneWay.ChannelPoolSettings.LeaseTimeout = new System.TimeSpan(12, 10, 0);
             OneWay.ChannelPoolSettings.MaxOutboundChannelsPerEndpoint = 50;
-            _customBinding.Elements.Add(OneWay);
+            customBinding.Elements.Add(OneWay);
 
             BinaryMessageEncodingBindingElement EncodingBinding = new BinaryMessageEncodingBindingElement();
             EncodingBinding.MaxReadPoolSize = 64;
@@ -119,7 +119,7 @@ namespace WCFLib
             EncodingBinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             EncodingBinding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
             EncodingBinding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
-            _customBinding.Elements.Add(EncodingBinding);
+            customBinding.Elements.Add(EncodingBinding);
 
             HttpTransportBindingElement HttpTransport = new HttpTransportBindingElement();
             HttpTransport.ManualAddressing = false;
@@ -136,7 +136,7 @@ namespace WCFLib
             HttpTransport.TransferMode = TransferMode.Buffered;
             HttpTransport.UnsafeConnectionNtlmAuthentication = false;
             HttpTransport.UseDefaultWebProxy = true;
-            _customBinding.Elements.Add(HttpTransport);
+            customBinding.Elements.Add(HttpTransport);
 
 
 
@@ -432,8 +432,8 @@ namespace WCFLib
         {
             try
             {
-                using (SurveyDataServiceClient _client = new SurveyDataServiceClient(_context, _customBinding, _endpoint))
-                    _client.SubmitSurveyForm(devName, formXml, surveyID, _sourceDevice, _clientBaseAddress, key);
+                using (SurveyDataServiceClient client = new SurveyDataServiceClient(_context, _customBinding, _endpoint))
+                    client.SubmitSurveyForm(devName, formXml, surveyID, _sourceDevice, _clientBaseAddress, key);
             }
             catch (Exception ex)
             {
@@ -446,10 +446,10 @@ namespace WCFLib
             bool success = false;
             try
             {
-                using (SurveyDataServiceClient _client = new SurveyDataServiceClient(_context, _customBinding, _endpoint))
+                using (SurveyDataServiceClient client = new SurveyDataServiceClient(_context, _customBinding, _endpoint))
                 {
                     WriteLog("SSSender : SimulateResponse " + key);
-                    success = _client.SimulateResponse(key);
+                    success = client.SimulateResponse(key);
                 }
             }
             catch (Exception ex)
